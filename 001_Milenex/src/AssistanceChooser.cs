@@ -19,8 +19,8 @@ namespace Milenex {
                 form.MinimizeBox = false;
 
                 form.Controls.Add(new Label { Text = "Scegli come ricevere assistenza da Lorenzo", Bounds = new Rectangle(20, 15, 480, 35) });
-                ThemedButton remote = new ThemedButton { Text = "Desktop remoto · accesso non presidiato", Bounds = new Rectangle(20, 60, 480, 45), ForeColor = Color.White, BackColor = Color.FromArgb(24, 55, 75), FlatStyle = FlatStyle.Flat };
-                ThemedButton technical = new ThemedButton { Text = "Assistenza tecnica · comandi", Bounds = new Rectangle(20, 120, 480, 45), ForeColor = Color.White, BackColor = Color.FromArgb(24, 55, 75), FlatStyle = FlatStyle.Flat };
+                MilenexButton remote = new MilenexButton { Text = "Desktop remoto · accesso non presidiato", Bounds = new Rectangle(20, 60, 480, 45), ForeColor = Color.White, BackColor = Color.FromArgb(24, 55, 75), FlatStyle = FlatStyle.Flat };
+                MilenexButton technical = new MilenexButton { Text = "Assistenza tecnica · comandi", Bounds = new Rectangle(20, 120, 480, 45), ForeColor = Color.White, BackColor = Color.FromArgb(24, 55, 75), FlatStyle = FlatStyle.Flat };
                 // Closing before opening means the chooser is no longer shown by the time any
                 // error message box or elevation prompt appears.
                 remote.Click += delegate { form.Close(); DesktopAssistance.Open(owner); };

@@ -4,7 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-internal sealed class ThemedButton : Button
+internal sealed class MilenexButton : Button
 {
     protected override void OnPaint(PaintEventArgs e)
     {

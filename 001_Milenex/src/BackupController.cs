@@ -336,6 +336,8 @@ namespace Milenex {
                 current.ResumeRequested=true;
                 SyncStorage.Write(Journal(job.AccountKey),current);
             }
+            // The caller's copy takes the phase the worker resumes in, so it counts as active again.
+            job.ResumeRequested=true;job.Phase=job.Artifact==null?"queued":"ready_upload";
         }
 
         internal static void WorkerFailed()

@@ -194,7 +194,7 @@ namespace Milenex {
   string unc=Program.Unc(String.IsNullOrEmpty(profile.TransportOrigin)?profile.Url:profile.TransportOrigin);
   // Only a target inside this account's expected folder structure is opened. Anything else means
   // the PC space has not been mapped yet.
-  if(!path.StartsWith(unc+@"\MilenexDrive\",StringComparison.OrdinalIgnoreCase)||!path.EndsWith(@"\Drive PC",StringComparison.OrdinalIgnoreCase)) throw new IOException("Spazio PC non ancora collegato.");
+  if(!path.StartsWith(unc+@"\ElbeMex\",StringComparison.OrdinalIgnoreCase)||!path.EndsWith(@"\Drive PC",StringComparison.OrdinalIgnoreCase)) throw new IOException("Spazio PC non ancora collegato.");
   Process.Start("explorer.exe","\""+path+"\"");
  }
  void WaitForTunnel(){

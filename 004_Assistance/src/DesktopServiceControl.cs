@@ -63,9 +63,10 @@ internal sealed class ServiceControl : IDisposable {
     }
   }
   /// <summary>
-  /// Disposing the current pipe unblocks any pending connection wait or read in Loop.
+  /// Disposing the current pipe unblocks any pending connection wait or read in Loop. It is read
+  /// once, since Loop clears it when a connection ends.
   /// </summary>
-  public void Dispose() { stop.Set(); try { if (current != null) current.Dispose(); } catch { } }
+  public void Dispose() { stop.Set(); try { var pipe = current; if (pipe != null) pipe.Dispose(); } catch { } }
 }
 
 // Client side of the local control pipe, with short connect and read timeouts

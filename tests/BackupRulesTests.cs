@@ -74,16 +74,14 @@ public class BackupRulesTests {
     File.WriteAllText(Path.Combine(Program.Home, "profile.json"), Program.Json.Serialize(new Profile { Url = Portal.Url, User = user }));
     Assert.Throws<InvalidOperationException>(() => BackupEngineInstaller.Start());
     BackupJob job = Queued(user);
+    File.Delete(WindowsReadiness.LogPath);
     BackupEngineInstaller.Start();
     Assert.True(BackupEngineInstaller.Ready());
-    string expected = "--backup-worker\0" + job.AccountKey + "\0" + job.Id + "\0" + BackupEngineInstaller.Owner;
-    // The engine is started without a handle: its command line shows which job it was given.
-    bool seen = false;
-    for (int i = 0; i < 500 && !seen; i++) {
-      foreach (string process in Directory.GetDirectories("/proc")) { try { seen |= File.ReadAllText(Path.Combine(process, "cmdline")).Contains(expected); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
-      Thread.Sleep(5);
-    }
-    Assert.True(seen);
+    // The worker checks its arguments against the job, then runs until Mono stops it at the
+    // protected journal's ACLs: only that failure is logged, a refused argument is not.
+    string log = "";
+    for (int i = 0; i < 300 && !log.Contains("backup-worker-failed"); i++) { Thread.Sleep(100); if (File.Exists(WindowsReadiness.LogPath)) log = File.ReadAllText(WindowsReadiness.LogPath); }
+    Assert.Contains("backup-worker-failed", log);
   }
 
   static Dictionary<string, object> Plan() {

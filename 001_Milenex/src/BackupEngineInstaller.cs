@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace Milenex {
     /// <summary>
@@ -17,9 +16,9 @@ namespace Milenex {
         internal static string Engine { get { return Path.Combine(Program.Home, "BackupEngine", "ElbeMexBackupEngine.exe"); } }
         internal static string Owner { get { return WindowsIdentity.GetCurrent().User.Value; } }
         static string Hash(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)); }
-        // Ready only when the engine is the same build as the running program.
+        // Ready only when the engine is this same build of the program.
         internal static bool Ready() {
-            try { return File.Exists(Engine) && Hash(Engine) == Hash(Application.ExecutablePath); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
+            try { return File.Exists(Engine) && Hash(Engine) == Hash(typeof(Program).Assembly.Location); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
         }
         internal static void Ensure() {
             if (Ready()) return;
@@ -27,7 +26,7 @@ namespace Milenex {
                 Directory.CreateDirectory(Path.GetDirectoryName(Engine));
                 // The config travels with the build: it holds the runtime's settings for it.
                 foreach (string suffix in new[] { "", ".config" }) {
-                    string source = Application.ExecutablePath + suffix, target = Engine + suffix;
+                    string source = typeof(Program).Assembly.Location + suffix, target = Engine + suffix;
                     if (suffix.Length > 0 && !File.Exists(source)) continue;
                     File.Copy(source, target + ".new", true); if (File.Exists(target)) File.Delete(target); File.Move(target + ".new", target);
                 }

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Prepares this Linux machine as the stand-in host (run as root, idempotent): a local CA and a server
 # certificate for the portal and update hosts, trusted by the system and by Mono; both host names
-# mapped to 127.0.0.1; the WebClient service key in Mono's registry, as on a Windows PC with WebDAV.
+# mapped to 127.0.0.1; the WebClient service key in Mono's registry, as on a Windows PC with WebDAV;
+# the Windows DLLs' stand-in and the Windows programs' stand-ins, where every copy of the program finds them.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 tls=/var/lib/milenex-standin
@@ -24,4 +25,11 @@ done
 key=/etc/mono/registry/LocalMachine/system/currentcontrolset/services/webclient
 mkdir -p "$key"
 [ -f "$key/values.xml" ] || printf '<values>\n<value name="Start" type="int">3</value>\n</values>\n' > "$key/values.xml"
+# The DLLs belong to the host, as on Windows: Mono's own dllmap sends them to stubs/winapi.c.
+gcc -shared -fPIC -O2 -o /usr/local/lib/libmilenexwin.so "$here/winapi.c"
+for dll in kernel32 mpr shell32 user32; do
+  grep -q "dll=\"$dll.dll\" target=\"/usr/local/lib/libmilenexwin.so\"" /etc/mono/config ||
+    sed -i "s|</configuration>|\t<dllmap dll=\"$dll.dll\" target=\"/usr/local/lib/libmilenexwin.so\" />\n</configuration>|" /etc/mono/config
+done
+ln -sf "$here/explorer.exe" "$here/sc.exe" /usr/local/bin/
 echo "stand-in host ready ($tls)"

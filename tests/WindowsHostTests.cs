@@ -36,8 +36,14 @@ public class WindowsHostTests {
       using (var key = Registry.LocalMachine.CreateSubKey(WebClient)) key.SetValue("Start", 3);
       WebClientState state = WindowsReadiness.Ensure(false);
       Assert.True(state.Running); Assert.Equal("WebClient attivo · limite file da configurare.", state.Summary());
+      // The elevated helper sets the start mode through sc.exe and lifts the file-size limit.
+      Assert.Equal(0, WindowsReadiness.PrepareElevated());
+      using (var key = Registry.LocalMachine.OpenSubKey(WebClient)) Assert.Equal(2, key.GetValue("Start"));
+      using (var key = Registry.LocalMachine.OpenSubKey(WebClient + @"\Parameters")) Assert.Equal(-1, key.GetValue("FileSizeLimitInBytes"));
+      Assert.Equal("WebClient attivo · limite file configurato.", WindowsReadiness.Read().Summary());
     } finally {
       using (var key = Registry.LocalMachine.CreateSubKey(WebClient)) key.SetValue("Start", start ?? 3);
+      Registry.LocalMachine.DeleteSubKeyTree(WebClient + @"\Parameters", false);
     }
   }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -29,7 +31,7 @@ public class AssistanceTests {
   static void Deliver(FakeChannel from, Action<object, int, string> receive, FakeChannel to) { var packets = from.Sent.ToList(); from.Sent.Clear(); foreach (string packet in packets) receive(to, 1, packet); }
 
   [Fact]
-  public void ClipboardTextCrossesBetweenTwoChannelsAndABadDigestIsRefused() {
+  public void ClipboardTextFilesAndRtfCrossBetweenTwoChannelsAndABadDigestIsRefused() {
     FakeManager pc = new FakeManager(), helper = new FakeManager();
     using (var sender = new ClipboardChannel(pc)) using (var receiver = new ClipboardChannel(helper)) {
       sender.Allow(1); receiver.Allow(1);
@@ -47,6 +49,15 @@ public class AssistanceTests {
       string[] header = packets[0].Split('|'); header[4] = new string('0', 64);
       foreach (string packet in new[] { string.Join("|", header) }.Concat(packets.Skip(1))) receiver.Receive(helper.Channel, 1, packet);
       Assert.Equal(1, receiver.ReceivedTransfers); Assert.Equal("IOException", receiver.State);
+      // Between two extended peers a file arrives with its content, and formatted text as it was set.
+      string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt"); File.WriteAllText(file, "contenuto del file");
+      Clipboard.SetFileDropList(new StringCollection { file });
+      Run(sender, "Tick", 24); Clipboard.Clear(); Deliver(pc.Channel, receiver.Receive, helper.Channel);
+      Assert.Equal("contenuto del file", File.ReadAllText(Clipboard.GetFileDropList()[0]));
+      const string rtf = @"{\rtf1 ciao {\b dal PC}}";
+      Clipboard.SetDataObject(new DataObject(DataFormats.Rtf, rtf), true);
+      Run(sender, "Tick", 24); Clipboard.Clear(); Deliver(pc.Channel, receiver.Receive, helper.Channel);
+      Assert.Equal(rtf, Clipboard.GetData(DataFormats.Rtf)); Assert.Equal(3, receiver.ReceivedTransfers);
     }
   }
 

@@ -21,18 +21,21 @@ namespace Milenex {
                 try {
                     string origin = ProtectedTunnel.ResolveOrigin(profile.Url), privateKey = Tool("genkey", null).Trim(), publicKey = Tool("pubkey", privateKey).Trim();
                     TunnelPlan plan = TunnelPlan.Parse(ProtectedTunnel.Call(origin, Program.Unprotect(config.Token), "enroll", new { device_id = config.DeviceId, public_key = TunnelPlan.Key(publicKey) }));
+                    // The tunnel service reads this file each time it starts, so it stays in the program's data folder.
                     string file = Path.Combine(Program.Home, "ElbeMex.conf");
-                    try {
-                        File.WriteAllText(file, plan.Render(privateKey));
-                        // The tunnel service keeps its own protected copy; the plain file goes right after.
-                        using (Process install = Process.Start(new ProcessStartInfo(Path.Combine(Folder, "wireguard.exe"), "/installtunnelservice " + SystemBackup.Quote(file)) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden })) {
-                            if (!install.WaitForExit(30000) || install.ExitCode != 0) throw new IOException("Il programma del tunnel non ha accettato la configurazione.");
-                        }
-                    } finally { if (File.Exists(file)) File.Delete(file); }
+                    File.WriteAllText(file, plan.Render(privateKey));
+                    // A tunnel left by an earlier Connect is replaced; when none is installed the command fails, and that is fine.
+                    Tunnel("/uninstalltunnelservice ElbeMex");
+                    if (Tunnel("/installtunnelservice " + SystemBackup.Quote(file)) != 0) throw new IOException("Il programma del tunnel non ha accettato la configurazione.");
                     ProtectedTunnel.Save(new TunnelState { State = "connected", Message = "Collegamento protetto attivo", Origin = plan.Origin, Device = config.DeviceId, Connected = true });
                 }
                 catch (Exception e) { ProtectedTunnel.Save(new TunnelState { State = "not_ready", Message = e.Message, Device = config.DeviceId }); }
             });
+        }
+        // The tunnel program's exit code, or -1 when it has not ended within 30 seconds.
+        static int Tunnel(string arguments) {
+            using (Process run = Process.Start(new ProcessStartInfo(Path.Combine(Folder, "wireguard.exe"), arguments) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }))
+                return run.WaitForExit(30000) ? run.ExitCode : -1;
         }
         static string Tool(string command, string input) {
             var start = new ProcessStartInfo(Path.Combine(Folder, "wg.exe"), command) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = input != null, RedirectStandardOutput = true };

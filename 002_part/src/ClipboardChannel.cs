@@ -59,7 +59,7 @@ internal sealed class ClipboardChannel : IDisposable
     internal void Allow(int attendee)
     {
         if (disposed) return;
-        peer = attendee; if (attendee != 0) channel.SetAccess(attendee, CHANNEL_ACCESS_ENUM.CHANNEL_ACCESS_READ);
+        peer = attendee; if (attendee != 0) channel.SetAccess(attendee, CHANNEL_ACCESS_ENUM.CHANNEL_ACCESS_ENUM_SENDRECEIVE);
         ready = true; State = "ready"; sequence = GetClipboardSequenceNumber(); outbound.Enqueue("H|2");
     }
     bool Own(object value) { try { return ((IRDPSRAPIVirtualChannel)value).Name == ChannelName; } catch { return false; } }

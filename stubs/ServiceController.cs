@@ -10,7 +10,6 @@ using Microsoft.Win32;
 internal sealed class ServiceController : IDisposable {
   readonly string name;
   internal ServiceController(string service) { name = service; }
-  internal string Name { get { return name; } }
   string StatusFile { get { return Path.Combine(Path.GetTempPath(), "milenex-services", name + ".status"); } }
   RegistryKey Key() {
     RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + name);

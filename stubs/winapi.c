@@ -1,7 +1,7 @@
 /* Stand-in for the Windows DLL functions (kernel32, mpr, shell32, user32) that the program's jobs
  * reach under Mono on Linux. Each does the plain Linux equivalent; Mono maps the DLL names here
- * through the <dllmap> entries of stubs/MilenexDrive.exe.config. Strings are UTF-16, as Mono
- * marshals CharSet.Unicode. Built by the project with gcc into libmilenexwin.so. */
+ * through the <dllmap> entries that stubs/setup.sh adds to /etc/mono/config. Strings are UTF-16, as
+ * Mono marshals CharSet.Unicode. Built by stubs/setup.sh with gcc into /usr/local/lib/libmilenexwin.so. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Threading;
 
@@ -15,10 +14,9 @@ namespace Milenex {
     internal static class BackupEngineInstaller {
         internal static string Engine { get { return Path.Combine(Program.Home, "BackupEngine", "ElbeMexBackupEngine.exe"); } }
         internal static string Owner { get { return WindowsIdentity.GetCurrent().User.Value; } }
-        static string Hash(string path) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)); }
         // Ready only when the engine is this same build of the program.
         internal static bool Ready() {
-            try { return File.Exists(Engine) && Hash(Engine) == Hash(typeof(Program).Assembly.Location); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
+            try { return File.Exists(Engine) && LocalBackup.Hash(Engine) == LocalBackup.Hash(typeof(Program).Assembly.Location); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
         }
         internal static void Ensure() {
             if (Ready()) return;

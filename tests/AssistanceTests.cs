@@ -20,7 +20,8 @@ public class AssistanceTests {
     public readonly List<string> Sent = new List<string>();
     public bool Busy;
     public void SendData(string data, int attendee, uint flags) { if (Busy) throw new COMException("pending", unchecked((int)0x8000000A)); Sent.Add(data); }
-    public void SetAccess(int attendee, CHANNEL_ACCESS_ENUM access) { }
+    public CHANNEL_ACCESS_ENUM Access;
+    public void SetAccess(int attendee, CHANNEL_ACCESS_ENUM access) { Access = access; }
   }
   sealed class FakeManager : IRDPSRAPIVirtualChannelManager {
     public FakeChannel Channel;
@@ -35,6 +36,7 @@ public class AssistanceTests {
     FakeManager pc = new FakeManager(), helper = new FakeManager();
     using (var sender = new ClipboardChannel(pc)) using (var receiver = new ClipboardChannel(helper)) {
       sender.Allow(1); receiver.Allow(1);
+      Assert.Equal(CHANNEL_ACCESS_ENUM.CHANNEL_ACCESS_ENUM_SENDRECEIVE, pc.Channel.Access);
       Run(sender, "Tick"); Deliver(pc.Channel, receiver.Receive, helper.Channel);
       Run(receiver, "Tick"); Deliver(helper.Channel, sender.Receive, pc.Channel);
       Clipboard.SetText("ciao dal PC");

@@ -28,8 +28,10 @@ public class BackupRulesTests {
     BackupJob first = Queued(user);
     Assert.Equal("queued", BackupController.Snapshot(first.AccountKey).Phase);
     Assert.Throws<InvalidOperationException>(() => Queued(user));
-    Rewrite(first, "failed");
+    first.Message = null; Rewrite(first, "failed");
     Assert.Throws<InvalidOperationException>(() => Queued(user));
+    // A web request on a job that has no message yet still reports its state.
+    Assert.Equal("failed", BackupController.Remote(Portal.Url, user, first.Device, null, null, new Dictionary<string, object> { { "id", first.Id } }, CancellationToken.None, _ => { })["state"]);
     Rewrite(first, "complete");
     BackupJob second = Queued(user);
     Assert.NotEqual(first.Id, second.Id);
@@ -51,6 +53,16 @@ public class BackupRulesTests {
     // The panel records the power-off choice on the resumed job right after.
     BackupPower.Set(job, true);
     Assert.True(BackupPower.Selected(job, job.AccountKey, WindowsIdentity.GetCurrent().User.Value));
+  }
+
+  [Fact]
+  public void ACaptureOfAnotherJobFailsAndIsNotUploadedOnResume() {
+    var job = new BackupJob { AccountKey = new string('e', 64), Device = new string('d', 32), Inventory = Inventory(), Destination = new BackupDestinationOptions() };
+    var workflow = new BackupWorkflow(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "job.json"), job.AccountKey, j => new BackupLocalSpace { CanStart = true },
+      (bytes, ct) => new Dictionary<string, object> { { "can_start", true } }, (j, ct) => new BackupArtifact { Id = new string('f', 32), StoredBytes = 1 }, (j, ct) => { throw new InvalidOperationException(); });
+    workflow.Create(job); workflow.Tick(CancellationToken.None);
+    Assert.Equal("failed", workflow.Read().Phase);
+    Assert.Throws<InvalidOperationException>(() => workflow.Resume());
   }
 
   [Fact]
@@ -77,6 +89,7 @@ public class BackupRulesTests {
     File.Delete(WindowsReadiness.LogPath);
     BackupEngineInstaller.Start();
     Assert.True(BackupEngineInstaller.Ready());
+    Assert.Contains("\"engineReady\":true,\"needsEngine\":false", Program.Json.Serialize(Inventory().Payload()));
     // The worker checks its arguments against the job, then runs until Mono stops it at the
     // protected journal's ACLs: only that failure is logged, a refused argument is not.
     string log = "";

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using Milenex;
 using Xunit;
 
@@ -17,11 +19,27 @@ public class DriveFormTests {
       MethodInfo open = typeof(DriveForm).GetMethod("OpenArchive", BindingFlags.NonPublic | BindingFlags.Instance);
       Program.ExplorerEntry(unc + @"\MilenexDrive\PC\Drive PC");
       Assert.IsType<IOException>(Assert.Throws<TargetInvocationException>(() => open.Invoke(panel, null)).InnerException);
+      // From the tray menu of a connected panel, the same refusal shows in the panel's status line.
+      typeof(DriveForm).GetField("connectedResource", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(panel, unc);
+      panel.OpenFromTray();
+      Assert.Equal("Spazio PC non ancora collegato.", ((Label)typeof(DriveForm).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel)).Text);
       Program.ExplorerEntry(unc + @"\ElbeMex\Windows PC\Drive PC");
       open.Invoke(panel, null);
       for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(50);
       Assert.Contains(@"ElbeMex\Windows PC\Drive PC", File.ReadAllText(log));
       Program.RemoveEntry();
+    }
+  }
+
+  [Fact]
+  public void AnUncheckedFolderStaysUncheckedWhenAnotherIsAdded() {
+    using (var sync = new DesktopSync(Portal.Url, Portal.Account(1000), Portal.Password)) using (var form = new SyncSettingsForm(sync)) {
+      MethodInfo add = typeof(SyncSettingsForm).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Instance);
+      var roots = (ListView)typeof(SyncSettingsForm).GetField("roots", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+      foreach (string name in new[] { "Foto", "Musica" }) add.Invoke(form, new object[] { Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, name });
+      roots.Items[0].Checked = false;
+      add.Invoke(form, new object[] { Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, "Video" });
+      Assert.Equal(new[] { false, true, true }, roots.Items.Cast<ListViewItem>().Select(item => item.Checked));
     }
   }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -72,6 +73,8 @@ internal sealed class BackupCataloguePanel : Form {
                 // The window may have been closed while the fetch ran in the background, and
                 // touching controls of a disposed form would throw.
                 if(IsDisposed) return;
+                // Old rows are disposed with their window handles and their own label fonts.
+                foreach(Control old in rows.Controls.Cast<Control>().ToArray()){foreach(Control part in old.Controls)if(part is Label)part.Font.Dispose();old.Dispose();}
                 rows.Controls.Clear();
                 int count=0;
                 // The catalogue must hold "entries" as a sequence of dictionaries. A missing key

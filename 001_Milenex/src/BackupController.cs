@@ -63,9 +63,8 @@ namespace Milenex {
                         message.IndexOf("Verifica dell",StringComparison.OrdinalIgnoreCase)>=0?"verify.log":"capture.log");
                     // This tests job.Message, not the possibly rewritten message. That keeps log
                     // parsing off while the single file is being prepared, even after message was
-                    // replaced above. job.Message is dereferenced directly, so a null Message
-                    // throws NullReferenceException here, which the catch below does not handle.
-                    if(job.Message.IndexOf("Preparazione del file",StringComparison.OrdinalIgnoreCase)<0&&File.Exists(log)){
+                    // replaced above. A null Message counts as no preparation.
+                    if((job.Message??"").IndexOf("Preparazione del file",StringComparison.OrdinalIgnoreCase)<0&&File.Exists(log)){
                         // ReadWrite|Delete sharing lets the capture tool keep writing, rotating or
                         // deleting the log while it is read here.
                         using(FileStream stream=new FileStream(log,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete))
@@ -294,9 +293,10 @@ namespace Milenex {
                     if(job==null||job.Id!=id)throw new InvalidDataException("Richiesta locale cambiata.");
                     // failed, attention and paused all map to "failed" for the web side.
                     string state=job.Phase=="complete"?"complete":((IEnumerable<string>)new[]{"failed","attention","paused"}).Contains(job.Phase)?"failed":"running";
-                    // The message is cut to 240 characters for the server. A null Message throws
-                    // here.
-                    var value=new Dictionary<string,object>{{"state",state},{"image",job.Id},{"done",job.DoneBytes},{"total",job.TotalBytes},{"message",job.Message.Length>240?job.Message.Substring(0,240):job.Message}};
+                    // The message is cut to 240 characters for the server. A job with no message
+                    // yet reports its phase instead.
+                    string message=job.Message??job.Phase;
+                    var value=new Dictionary<string,object>{{"state",state},{"image",job.Id},{"done",job.DoneBytes},{"total",job.TotalBytes},{"message",message.Length>240?message.Substring(0,240):message}};
                     if(state!="running")return value;
                     if(process!=null&&process.HasExited&&process.ExitCode!=0){value["state"]="failed";value["message"]="Il motore locale richiede attenzione. I file sono conservati.";return value;}
                     // Polls every 15 seconds. Cancellation wakes the wait early and stops the

@@ -32,7 +32,7 @@ namespace Milenex
             engine = BackupEngineInstaller.Ready();
             return new {
                 entries = Entries.Select(x => new { id = x.Id, name = x.Name, kind = x.Kind, bytes = x.Bytes, required = x.Required, selected = x.Required || x.Selected, sizeComplete = x.SizeComplete, unreadable = x.Unreadable }).ToArray(),
-                options = new { deep = 1, drivers = false, engineReady = engine, needsEngine = engine }
+                options = new { deep = 1, drivers = false, engineReady = engine, needsEngine = !engine }
             };
         }
         internal void KeepChoices(BackupInventory previous)

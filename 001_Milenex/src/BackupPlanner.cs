@@ -59,8 +59,8 @@ internal static class BackupPlanner {
             var name=Path.GetFileName(directory);
             if(new[]{"System Volume Information","$Recycle.Bin"}.Contains(name,StringComparer.OrdinalIgnoreCase))continue;
             // A folder with this name that fails the checks is not skipped and is listed like any
-            // other folder.
-            if(name.Equals("ElbeMex-Recovery",StringComparison.OrdinalIgnoreCase)&&ManagedRecoveryRoot(directory)){continue;}
+            // other folder. A managed one is left out of the image like the backup roots.
+            if(name.Equals("ElbeMex-Recovery",StringComparison.OrdinalIgnoreCase)&&ManagedRecoveryRoot(directory)){inventory.ManagedExclusions.Add(Canonical(directory));continue;}
             // When AddProfiles returns false, Users falls through and is listed whole as a
             // required profile.
             if(name.Equals("Users",StringComparison.OrdinalIgnoreCase)&&AddProfiles(inventory,directory))continue;

@@ -84,8 +84,9 @@ internal sealed class BackupWorkflow {
      if (!Convert.ToBoolean(account["can_start"])) { Phase(job, "waiting_account_space", Convert.ToString(account["message"])); return; }
      Phase(job, "capturing", "Creazione del file compresso");
      job.Artifact = capture(job, ct);
-     // The artifact must belong to this job and hold at least one byte before upload.
-     if (job.Artifact == null || job.Artifact.Id != job.Id || job.Artifact.StoredBytes <= 0) throw new InvalidDataException("Archivio non corrispondente al backup.");
+     // The artifact must belong to this job and hold at least one byte before upload. A rejected
+     // one is not kept, so a resume cannot send it.
+     if (job.Artifact == null || job.Artifact.Id != job.Id || job.Artifact.StoredBytes <= 0) { job.Artifact = null; throw new InvalidDataException("Archivio non corrispondente al backup."); }
      Phase(job, "ready_upload", "Backup locale pronto");
     }
     ct.ThrowIfCancellationRequested(); Phase(job, "uploading", "Invio a MilenexWeb");

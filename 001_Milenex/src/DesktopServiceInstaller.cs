@@ -180,7 +180,7 @@ internal static class DesktopServiceInstaller {
       // existed is restarted from the restored executable.
       if(!existedService)Sc("config MilenexDesktopService start= disabled");
       if(File.Exists(previous)){
-        try{File.Copy(previous,exe,true);if(existedService){using(ServiceController sc=new ServiceController(Name))sc.Start();}}catch{}
+        try{File.Copy(previous,exe,true);string dll=Path.Combine(program,"Interop.RDPCOMAPILib.dll");if(File.Exists(dll+".previous"))File.Copy(dll+".previous",dll,true);if(existedService){using(ServiceController sc=new ServiceController(Name))sc.Start();}}catch{}
       }
       throw;
     }

@@ -52,7 +52,7 @@ namespace Milenex {
    checkWindows.Text="Controlla Windows";checkWindows.Bounds=new Rectangle(282,415,238,43);Controls.Add(checkWindows);
    checkWindows.Click+=async(s,e)=>await CheckWindows();
    open.Text="Apri i miei file";open.Bounds=new Rectangle(30,470,238,39);Controls.Add(open);
-   open.Click+=delegate{if(OwnConnection())OpenArchive();else MessageBox.Show("Collega prima il tuo archivio.");};
+   open.Click+=delegate{if(OwnConnection())try{OpenArchive();}catch(IOException ex){status.Text=ex.Message;}else MessageBox.Show("Collega prima il tuo archivio.");};
    disconnect.Text="Disconnetti";disconnect.Bounds=new Rectangle(282,470,238,39);Controls.Add(disconnect);disconnect.Click+=delegate{Disconnect();};
    copy.Text="Riprendi copia";copy.Bounds=new Rectangle(30,520,238,39);Controls.Add(copy);copy.Click+=delegate{ToggleCopy();};
    var backup=new MilenexButton{Text="Backup del PC",Bounds=new Rectangle(282,520,238,39)};Controls.Add(backup);backup.Click+=delegate{OpenBackup();};
@@ -145,7 +145,7 @@ namespace Milenex {
  internal async void ShowPanel() {
   ShowInTaskbar=true;Show();WindowState=FormWindowState.Normal;Activate();await RefreshQuota();
  }
- internal void OpenFromTray(){if(OwnConnection())OpenArchive();else ShowPanel();}
+ internal void OpenFromTray(){if(OwnConnection())try{OpenArchive();}catch(IOException ex){status.Text=ex.Message;ShowPanel();}else ShowPanel();}
  internal async Task AutoReconnect(){
   if(String.IsNullOrEmpty(password.Text)){status.Text="Apri il pannello e collega il tuo archivio.";if(StateChanged!=null)StateChanged();return;}
   // EnsureSync and Run are called even after a failed connect, so automatic copies can still
@@ -249,21 +249,21 @@ namespace Milenex {
     // Old drive-letter mappings for both the data origin and the portal address are merged without
     // duplicates. Quiet reconnects never migrate them.
     var legacy=Native.LegacyMappings(unc);foreach(string item in Native.LegacyMappings(Program.Unc(address))) if(!legacy.Contains(item))legacy.Add(item);if(quiet)legacy.Clear();
-    var migrated=new List<string>();var cachedLocal=new HashSet<string>();
+    var migrated=new List<string>();var cachedLocal=new HashSet<string>();var original=new Dictionary<string,string>();
     try {
      // Each letter records whether Windows held it as persistent, so a rollback can recreate it
      // the same way. The first letter that cannot be released stops the migration without forcing
      // it.
-     foreach(string item in legacy) { using(var di=Registry.CurrentUser.OpenSubKey(@"Network\"+item)){if(di!=null)cachedLocal.Add(item);} int rc=Native.WNetCancelConnection2(item+':',1,false); if(rc!=0) throw new Exception("Chiudi le finestre e i file di "+item+": e riprova. Il vecchio collegamento non è stato forzato (errore "+rc+")."); migrated.Add(item);} 
+     foreach(string item in legacy) { using(var di=Registry.CurrentUser.OpenSubKey(@"Network\"+item)){if(di!=null)cachedLocal.Add(item);} original[item]=Native.Mapped(item); int rc=Native.WNetCancelConnection2(item+':',1,false); if(rc!=0) throw new Exception("Chiudi le finestre e i file di "+item+": e riprova. Il vecchio collegamento non è stato forzato (errore "+rc+")."); migrated.Add(item);} 
       int rcOld=await Task.Run(delegate{return Native.WNetAddConnection2(Native.ResourceFor(unc),secret,username,4);});
       // A single retry after 750 ms, only for result codes RetryWindowsConnection accepts.
       WindowsReadiness.Log("windows-connect","code="+rcOld);if(WindowsReadiness.RetryWindowsConnection(rcOld)){rcOld=await Task.Run(function:delegate{Thread.Sleep(750);return Native.WNetAddConnection2(Native.ResourceFor(unc),secret,username,4);});WindowsReadiness.Log("windows-connect-retry","code="+rcOld);}
       if(rcOld!=0){int probe=await Task.Run(function:delegate{return WindowsReadiness.ProbeDav(address,username,secret);});WindowsReadiness.RecordState("windows-connect-failed",WindowsReadiness.Read());throw new Exception(WindowsReadiness.ConnectionFailure(rcOld,probe));}
     } catch(Exception ex) {
      var failed=new List<string>();
-     // Rollback: letters released above are re-added to the old resource. Letters that were
+     // Rollback: letters released above are re-added to the share each one held. Letters that were
      // persistent get flag 1. Any letter that cannot be restored is listed in the error.
-     foreach(string item in migrated) { Native.Resource old=new Native.Resource(); old.LocalName=item+':';old.RemoteName=unc; int rcOld=Native.WNetAddConnection2(old,secret,username,cachedLocal.Contains(item)?1:0); if(rcOld!=0)failed.Add(item+": (errore "+rcOld+")"); }
+     foreach(string item in migrated) { Native.Resource old=new Native.Resource(); old.LocalName=item+':';old.RemoteName=original[item]; int rcOld=Native.WNetAddConnection2(old,secret,username,cachedLocal.Contains(item)?1:0); if(rcOld!=0)failed.Add(item+": (errore "+rcOld+")"); }
      if(failed.Count>0)throw new Exception(ex.Message+" Ricollega il precedente archivio: "+String.Join(", ",failed));throw;
     }
     // Set only after the mapping succeeded. OwnConnection depends on it.

@@ -71,6 +71,8 @@ namespace Milenex
         { var b = new MilenexButton { Text = text, Bounds = new Rectangle(x, y, width, 34), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(24, 55, 75), ForeColor = ForeColor }; b.Click += (_, e) => click(); Controls.Add(b); }
         private void RefreshRoots()
         {
+            // The draft keeps the unsaved checkbox states, so a rebuilt list shows them again.
+            foreach (ListViewItem item in roots.Items) ((SyncRoot)item.Tag).Enabled = item.Checked;
             roots.Items.Clear(); foreach (var root in draft.Roots) { var item = new ListViewItem(root.Path) { Tag = root, Checked = root.Enabled }; item.SubItems.Add(SyncStorage.RemoteLabel(root)); roots.Items.Add(item); }
         }
         private void Add(string path, string name)
@@ -101,8 +103,8 @@ namespace Milenex
         {
             try
             {
-                // Checkbox states are copied into the roots only here, so unchecking without
-                // saving changes nothing.
+                // Checkbox states reach the engine only here, so unchecking without saving
+                // changes nothing.
                 for (var i = 0; i < roots.Items.Count; i++) ((SyncRoot)roots.Items[i].Tag).Enabled = roots.Items[i].Checked;
                 // With the schedule enabled, or when copying now, at least one root must be
                 // checked; saving with everything disabled is allowed.

@@ -60,9 +60,9 @@ public sealed class NativeDesktopViewer : AxHost
 
     public void Prepare()
     {
-        // Stop leaves network set, so a viewer that has been stopped or has failed cannot be
-        // prepared a second time.
-        if (connected || network != null) throw new InvalidOperationException("Viewer already started");
+        // A viewer that has been stopped or has failed cannot be prepared a second time, even
+        // when Stop ran before network was set.
+        if (closed || connected || network != null) throw new InvalidOperationException("Viewer already started");
         try
         {
             CreateControl();

@@ -158,7 +158,7 @@ internal sealed class ClipboardChannel : IDisposable
         catch (ExternalException comEx) { SnapshotState = "busy-" + comEx.ErrorCode; sequence = 0; return; }
         // The duplicate check is skipped for failed reads, because those reset sequence to 0 and
         // return early. Setting sequence to 0 forces a retry on the next poll.
-        if (binary == null || binary.Length > (type == "files" ? 32*1024*1024 : Maximum) || lastContent == hash) return;
+        if (binary == null || binary.Length > (type == "files" ? FileBundle.Limit : Maximum) || lastContent == hash) return;
         lastContent = hash;
         var id = Guid.NewGuid().ToString("N"); outbound.Enqueue("B|" + id + "|" + type + "|" + binary.Length + "|" + Hash(binary));
         sending = binary; sendingId = id; sendingOffset = 0; SentTransfers++;
@@ -182,7 +182,7 @@ internal sealed class ClipboardChannel : IDisposable
                 // A new B packet always discards any partial transfer, so only one incoming
                 // transfer is ever in progress.
                 ClearIncoming(); int declared;
-                if (parts[1].Length != 32 || !int.TryParse(parts[3], out declared) || declared < 0 || declared > (parts[2] == "files" ? 32*1024*1024 : Maximum) || parts[4].Length != 64 || (parts[2] != "text" && parts[2] != "png" && parts[2] != "files" && parts[2] != "formatted") || (parts[2] == "text" && declared > 2000000)) return;
+                if (parts[1].Length != 32 || !int.TryParse(parts[3], out declared) || declared < 0 || declared > (parts[2] == "files" ? FileBundle.Limit : Maximum) || parts[4].Length != 64 || (parts[2] != "text" && parts[2] != "png" && parts[2] != "files" && parts[2] != "formatted") || (parts[2] == "text" && declared > 2000000)) return;
                 // The initial capacity is capped at 64 KiB, so a large declared length does not
                 // allocate its full size up front. The 30-second deadline is renewed on each chunk
                 // and enforced in Tick.

@@ -164,7 +164,7 @@ internal static class DesktopServiceInstaller {
       if(Sc((existedService?"config ":"create ")+Name+create)!=0)throw new IOException("Service registration failed");
       // reset= is in seconds (86400 is one day). Restart delays are in milliseconds: 3 s, 5 s,
       // then 10 s.
-      if(Sc("failure MilenexDesktopService reset= 86400 actions= restart/3000/restart/5000/restart/10000")!=0)throw new IOException("Service recovery policy failed");
+      if(Sc("failure "+Name+" reset= 86400 actions= restart/3000/restart/5000/restart/10000")!=0)throw new IOException("Service recovery policy failed");
       var enabled=Path.Combine(pd,"desktop-enabled.txt");if(!File.Exists(enabled))File.WriteAllText(enabled,"enabled");FileAcl(enabled,false);
       using(ServiceController sc=new ServiceController(Name)){sc.Start();sc.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(15));}
       File.WriteAllText(Path.Combine(pd,"install-receipt.json"),js.Serialize(new{
@@ -178,7 +178,7 @@ internal static class DesktopServiceInstaller {
     {
       // A newly created service is disabled rather than deleted. Only a service that already
       // existed is restarted from the restored executable.
-      if(!existedService)Sc("config MilenexDesktopService start= disabled");
+      if(!existedService)Sc("config "+Name+" start= disabled");
       if(File.Exists(previous)){
         try{File.Copy(previous,exe,true);string dll=Path.Combine(program,"Interop.RDPCOMAPILib.dll");if(File.Exists(dll+".previous"))File.Copy(dll+".previous",dll,true);if(existedService){using(ServiceController sc=new ServiceController(Name))sc.Start();}}catch{}
       }

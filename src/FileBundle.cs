@@ -10,7 +10,7 @@ using System.Windows.Forms;
 /// </summary>
 internal static class FileBundle
 {
-    const long Limit = 32L * 1024 * 1024;
+    internal const long Limit = 32L * 1024 * 1024;
     // Where the last pack or unpack got to, for the channel's State when it fails.
     internal static string Stage = "idle";
     internal static bool Available { get { return Clipboard.ContainsFileDropList(); } }

@@ -121,7 +121,7 @@ public sealed class NativeTransport : IRDPSRAPITransportStream, IDisposable
         }
         // The completion runs on the writer's own context and is checked again under its gate, so
         // nothing is reported after that writer closes.
-        completeContext.Invoke((Action)(delegate { lock (writer.gate) if (!writer.closed) writer.events.OnWriteCompleted(packet.Original); }));
+        completeContext.Invoke(delegate { lock (writer.gate) if (!writer.closed) writer.events.OnWriteCompleted(packet.Original); });
     }
     private void WriteLoop()
     {
@@ -156,7 +156,7 @@ public sealed class NativeTransport : IRDPSRAPITransportStream, IDisposable
                     position += count; Interlocked.Add(ref BytesRead, count);
                     // The read completion is raised through the context captured in Open, outside
                     // the gate lock, and it is skipped once the transport has closed.
-                    completeContext.Invoke((Action)(delegate { lock (gate) if (!closed) events.OnReadCompleted(buffer); }));
+                    completeContext.Invoke(delegate { lock (gate) if (!closed) events.OnReadCompleted(buffer); });
                 }
                 // Write completion for the sending side is reported only after the whole packet
                 // has been handed to this side's reads.
@@ -187,7 +187,7 @@ public sealed class NativeTransport : IRDPSRAPITransportStream, IDisposable
         NativeContext current; lock (gate) { if (closed) return; current = context; }
         // The closed notification is raised once, on the stack's context, before this side closes.
         // A failure while raising it is recorded and does not stop the close.
-        try { if (current != null) current.Invoke((Action)(delegate { lock (gate) if (!closed) events.OnStreamClosed(0); })); } catch (Exception exception) { Failure = exception.ToString(); }
+        try { if (current != null) current.Invoke(delegate { lock (gate) if (!closed) events.OnStreamClosed(0); }); } catch (Exception exception) { Failure = exception.ToString(); }
         Close();
     }
     public void Dispose() { Close(); }
@@ -268,7 +268,7 @@ internal static class NativeAssembly
         if (loaded) return;
         // The flag is set before the handler is added, so repeated calls add only one resolver.
         loaded = true;
-        AppDomain.CurrentDomain.AssemblyResolve += (ResolveEventHandler)((sender, e) =>
+        AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
         {
             // Only the interop assembly is loaded from the embedded resource; every other name
             // returns null so normal assembly probing continues.
@@ -278,6 +278,6 @@ internal static class NativeAssembly
                 if (input == null) return null;
                 using (var memory = new MemoryStream()) { input.CopyTo(memory); return Assembly.Load(memory.ToArray()); }
             }
-        });
+        };
     }
 }

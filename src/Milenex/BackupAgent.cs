@@ -56,10 +56,9 @@ SyncStorage.Write(journal, seen);
 Status = seen[id] == "complete" ? "Backup verificato su MilenexWeb" : "Controlla il backup nel pannello locale";
 }
 internal Task Poll(System.Threading.CancellationToken ct) {
-var enabled = Enabled;
 // Only one poll runs at a time. A concurrent call, or a call while disabled, returns a completed
 // task at once.
-if (!enabled || Interlocked.CompareExchange(ref polling, 1, 0) != 0) return Task.FromResult(0);
+if (!Enabled || Interlocked.CompareExchange(ref polling, 1, 0) != 0) return Task.FromResult(0);
 return Task.Run(delegate {
 try {
 ct.ThrowIfCancellationRequested();

@@ -187,7 +187,7 @@ namespace Milenex {
             // Only the owning Windows user may stop a job, and only while it is still running or
             // queued.
             if(job==null||job.OwnerSid!=WindowsIdentity.GetCurrent().User.Value||
-                ((IEnumerable<string>)new[]{"complete","failed","attention","paused"}).Contains(job.Phase))
+                new[]{"complete","failed","attention","paused"}.Contains(job.Phase))
                 throw new InvalidOperationException("Nessun backup attivo da interrompere.");
             // Jobs started by an older engine do not watch for the stop file and are stopped
             // through the installer instead.
@@ -225,7 +225,7 @@ namespace Milenex {
                     // set, a failed or attention one. The old journal is moved into history rather
                     // than overwritten.
                     if(current.Phase!="complete"&&!(replaceInterrupted&&
-                        ((IEnumerable<string>)new[]{"failed","attention"}).Contains(current.Phase)))
+                        new[]{"failed","attention"}.Contains(current.Phase)))
                         throw new InvalidOperationException("C'è già un backup da completare: "+current.Message);
                     // The id becomes a history file name, so it is validated first.
                     if(!ValidId(current.Id,32))throw new InvalidDataException("Identificativo storico non valido.");
@@ -292,7 +292,7 @@ namespace Milenex {
                     ct.ThrowIfCancellationRequested();job=Snapshot(account);
                     if(job==null||job.Id!=id)throw new InvalidDataException("Richiesta locale cambiata.");
                     // failed, attention and paused all map to "failed" for the web side.
-                    string state=job.Phase=="complete"?"complete":((IEnumerable<string>)new[]{"failed","attention","paused"}).Contains(job.Phase)?"failed":"running";
+                    string state=job.Phase=="complete"?"complete":new[]{"failed","attention","paused"}.Contains(job.Phase)?"failed":"running";
                     // The message is cut to 240 characters for the server. A job with no message
                     // yet reports its phase instead.
                     string message=job.Message??job.Phase;
@@ -324,7 +324,7 @@ namespace Milenex {
             // in any state.
             if(job.OwnerSid!=WindowsIdentity.GetCurrent().User.Value||
                 (job.Artifact==null&&job.Phase!="paused")||
-                !((IEnumerable<string>)new[]{"failed","paused"}).Contains(job.Phase))
+                !new[]{"failed","paused"}.Contains(job.Phase))
                 throw new InvalidOperationException("Questo backup richiede un nuovo tentativo locale.");
             using(new FileStream(Journal(job.AccountKey)+".lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
             {
@@ -558,7 +558,7 @@ namespace Milenex {
                         // The resume flag is read from the user journal, but the phase is taken
                         // from the protected journal.
                         if(currentForResume!=null&&currentForResume.Id==initial.Id&&currentForResume.ResumeRequested&&
-                            ((IEnumerable<string>)new[]{"failed","paused"}).Contains(initial.Phase))
+                            new[]{"failed","paused"}.Contains(initial.Phase))
                         {
                             initial.ResumeRequested=false;
                             initial.Phase=initial.Artifact==null?"queued":"ready_upload";
@@ -573,7 +573,7 @@ namespace Milenex {
                             workflow.Tick(stop.Token);
                             BackupJob value=workflow.Read();
                             if(value.Phase=="complete")return 0;
-                            if(((IEnumerable<string>)new[]{"failed","attention","paused"}).Contains(value.Phase))return 24;
+                            if(new[]{"failed","attention","paused"}.Contains(value.Phase))return 24;
                             // Waits up to 30 seconds between ticks. A stop request ends the wait
                             // early.
                             stop.Token.WaitHandle.WaitOne(30000);

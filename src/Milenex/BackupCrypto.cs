@@ -63,18 +63,18 @@ namespace Milenex {
     using (Aes aes=Aes.Create())
     using (SHA256 rawHash=SHA256.Create(), plainHash=SHA256.Create())
     using (HMACSHA256 hmac=new HMACSHA256(authentication))
-    using (BackupDigestStream output64=new BackupDigestStream(raw,rawHash,hmac)) {
+    using (BackupDigestStream archive=new BackupDigestStream(raw,rawHash,hmac)) {
      ct.ThrowIfCancellationRequested();
      aes.Key=encryption; aes.GenerateIV(); proof.PlainBytes=source.Length;
-     output64.Write(Magic,0,Magic.Length);
+     archive.Write(Magic,0,Magic.Length);
      // The archive layout is 8 magic bytes, an 8-byte little-endian plaintext length and a 16-byte
      // IV, making a 32-byte header, then the ciphertext and a 32-byte tag.
      byte[] length=BitConverter.GetBytes(source.Length);
-     output64.Write(length,0,length.Length);
-     output64.Write(aes.IV,0,aes.IV.Length);
-     // The final true leaves output64 open after the CryptoStream is disposed, so the tag can
+     archive.Write(length,0,length.Length);
+     archive.Write(aes.IV,0,aes.IV.Length);
+     // The final true leaves the archive stream open after the CryptoStream is disposed, so the tag can
      // still be written through it.
-     using (CryptoStream encrypted=new CryptoStream(output64,aes.CreateEncryptor(),CryptoStreamMode.Write,true)) {
+     using (CryptoStream encrypted=new CryptoStream(archive,aes.CreateEncryptor(),CryptoStreamMode.Write,true)) {
       byte[] buffer=new byte[1024*1024]; int read;
       while((read=source.Read(buffer,0,buffer.Length))>0){ ct.ThrowIfCancellationRequested(); plainHash.TransformBlock(buffer,0,read,null,0); encrypted.Write(buffer,0,read); if (progress!=null) progress("Preparazione file unico",source.Position,source.Length); }
       encrypted.FlushFinalBlock();
@@ -83,9 +83,9 @@ namespace Milenex {
      hmac.TransformFinalBlock(new byte[0],0,0);
      // The tag is appended after authentication is switched off, so it lands in the archive
      // SHA-256 but not in the MAC that it carries.
-     output64.Authenticate=false;
+     archive.Authenticate=false;
      byte[] tag=hmac.Hash;
-     output64.Write(tag,0,tag.Length);
+     archive.Write(tag,0,tag.Length);
      rawHash.TransformFinalBlock(new byte[0],0,0);
      raw.Flush(true); proof.StoredBytes=raw.Length;
      proof.Sha256=BitConverter.ToString(rawHash.Hash).Replace("-","").ToLowerInvariant();
@@ -114,38 +114,38 @@ namespace Milenex {
    byte[] encryption=Part(key,0), authentication=Part(key,32);
    string partial=output+"."+Guid.NewGuid().ToString("N")+".partial"; var proof=new BackupWriteProof();
    try {
-    using (FileStream input64=new FileStream(input,FileMode.Open,FileAccess.Read,FileShare.Read))
+    using (FileStream archive=new FileStream(input,FileMode.Open,FileAccess.Read,FileShare.Read))
     using (SHA256 rawHash=SHA256.Create(), plainHash=SHA256.Create())
     using (HMACSHA256 hmac=new HMACSHA256(authentication)) {
      ct.ThrowIfCancellationRequested();
      // The smallest archive is 32 header bytes, one 16-byte cipher block and a 32-byte tag, so 80
      // bytes; everything beyond the 64 fixed bytes must be whole AES blocks.
-     if(input64.Length<80 || (input64.Length-64)%16!=0) throw new InvalidDataException("Backup non valido.");
-     proof.StoredBytes=input64.Length;
+     if(archive.Length<80 || (archive.Length-64)%16!=0) throw new InvalidDataException("Backup non valido.");
+     proof.StoredBytes=archive.Length;
      byte[] header=new byte[32];
-     if(input64.Read(header,0,header.Length)!=header.Length) throw new EndOfStreamException();
+     if(archive.Read(header,0,header.Length)!=header.Length) throw new EndOfStreamException();
      for(int i=0;i<Magic.Length;i++) if(header[i]!=Magic[i]) throw new InvalidDataException("Formato non supportato.");
      long length=BitConverter.ToInt64(header,8);
      // The declared length is only bounds-checked here; the exact match with the decrypted size is
      // checked after decryption.
-     if(length<0 || length>input64.Length) throw new InvalidDataException("Dimensione non valida.");
+     if(length<0 || length>archive.Length) throw new InvalidDataException("Dimensione non valida.");
      rawHash.TransformBlock(header,0,header.Length,null,0); hmac.TransformBlock(header,0,header.Length,null,0);
      byte[] iv=new byte[16]; Buffer.BlockCopy(header,16,iv,0,16);
-     using (FileStream output64=new FileStream(partial,FileMode.CreateNew,FileAccess.Write,FileShare.None))
-     using (Aes aes=Aes.Create()) using (BackupDigestStream stream=new BackupDigestStream(output64,plainHash,null){Authenticate=false}) {
+     using (FileStream plain=new FileStream(partial,FileMode.CreateNew,FileAccess.Write,FileShare.None))
+     using (Aes aes=Aes.Create()) using (BackupDigestStream stream=new BackupDigestStream(plain,plainHash,null){Authenticate=false}) {
       aes.Key=encryption; aes.IV=iv;
       using (CryptoStream decrypted=new CryptoStream(stream,aes.CreateDecryptor(),CryptoStreamMode.Write,true)) {
        // Leaves the trailing 32-byte tag unread by this loop, e.g. a 1,048,640-byte archive
        // streams 1,048,576 bytes of header plus ciphertext.
-       long remaining=input64.Length-64; byte[] buffer=new byte[1024*1024];
+       long remaining=archive.Length-64; byte[] buffer=new byte[1024*1024];
        while(remaining>0) {
         ct.ThrowIfCancellationRequested();
-        int n=input64.Read(buffer,0,(int)Math.Min(remaining,buffer.Length)); if(n==0) throw new EndOfStreamException();
+        int n=archive.Read(buffer,0,(int)Math.Min(remaining,buffer.Length)); if(n==0) throw new EndOfStreamException();
         rawHash.TransformBlock(buffer,0,n,null,0); hmac.TransformBlock(buffer,0,n,null,0);
-        decrypted.Write(buffer,0,n); remaining-=n; if(progress!=null) progress(input64.Position,input64.Length);
+        decrypted.Write(buffer,0,n); remaining-=n; if(progress!=null) progress(archive.Position,archive.Length);
        }
        byte[] tag=new byte[32];
-       if(input64.Read(tag,0,tag.Length)!=tag.Length) throw new EndOfStreamException();
+       if(archive.Read(tag,0,tag.Length)!=tag.Length) throw new EndOfStreamException();
        hmac.TransformFinalBlock(new byte[0],0,0);
        // Plaintext has already been written to the partial file at this point, but the finally
        // block removes it when the tag or either fingerprint fails.
@@ -157,9 +157,9 @@ namespace Milenex {
        // rather than with a padding error.
        decrypted.FlushFinalBlock();
       }
-      plainHash.TransformFinalBlock(new byte[0],0,0); proof.PlainBytes=output64.Length; proof.PlainSha256=BitConverter.ToString(plainHash.Hash).Replace("-","").ToLowerInvariant();
+      plainHash.TransformFinalBlock(new byte[0],0,0); proof.PlainBytes=plain.Length; proof.PlainSha256=BitConverter.ToString(plainHash.Hash).Replace("-","").ToLowerInvariant();
       if(proof.PlainBytes!=length || (expectedPlain!=null && proof.PlainSha256!=expectedPlain)) throw new InvalidDataException("Immagine Windows diversa dal manifesto.");
-      output64.Flush(true);
+      plain.Flush(true);
      }
     }
     ct.ThrowIfCancellationRequested(); File.Move(partial,output);

@@ -28,8 +28,7 @@ namespace Milenex
         public string Summary { get { return (Complete ? "Da conservare: " : "Da conservare: almeno ") + BackupPlanner.Size(SelectedBytes) + " · esclusi " + BackupPlanner.Size(ExcludedBytes); } }
         public object Payload()
         {
-            var engine = false;
-            engine = BackupEngineInstaller.Ready();
+            var engine = BackupEngineInstaller.Ready();
             return new {
                 entries = Entries.Select(x => new { id = x.Id, name = x.Name, kind = x.Kind, bytes = x.Bytes, required = x.Required, selected = x.Required || x.Selected, sizeComplete = x.SizeComplete, unreadable = x.Unreadable }).ToArray(),
                 options = new { deep = 1, drivers = false, engineReady = engine, needsEngine = !engine }
@@ -60,14 +59,14 @@ namespace Milenex
             object raw;
             if (!response.TryGetValue("inventory", out raw)) throw new InvalidDataException("Inventario remoto assente.");
             var inventory = raw as Dictionary<string, object>;
-            // The revision must be 32 lowercase hex digits, the same shape as Guid "N" on line 18.
+            // The revision must be 32 lowercase hex digits, the same shape as a new Revision (Guid "N").
             if (inventory == null || !inventory.ContainsKey("revision") || !Regex.IsMatch(Convert.ToString(inventory["revision"]), @"\A[a-f0-9]{32}\z")) throw new InvalidDataException("Revisione inventario non valida.");
             var kinds = new Dictionary<string, string>();
             object entries;
             if (inventory.TryGetValue("entries", out entries))
-                foreach (var raw2 in (System.Collections.IEnumerable)entries)
+                foreach (var value in (System.Collections.IEnumerable)entries)
                 {
-                    var entry = raw2 as Dictionary<string, object>;
+                    var entry = value as Dictionary<string, object>;
                     if (entry == null) throw new InvalidDataException("Inventario remoto non valido.");
                     var id = Convert.ToString(entry["id"]);
                     var kind = Convert.ToString(entry["kind"]);

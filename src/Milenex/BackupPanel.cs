@@ -92,7 +92,7 @@ namespace Milenex {
                 // Compact (0) keeps everything not temporary except games and items above 20 GiB
                 // (21474836480 bytes, 20 × 1024³). Full (1) keeps everything not temporary.
                 // Required items stay selected in every mode.
-                foreach (var item in inventory.Entries) item.Selected = item.Required || (item.Kind != "temporary" && (mode.SelectedIndex == 1 || (item.Kind != "game" && item.Bytes <= 21474836480L)));
+                foreach (var item in inventory.Entries) item.Selected = item.Required || (item.Kind != "temporary" && (mode.SelectedIndex == 1 || (item.Kind != "game" && item.Bytes <= BackupPlanner.ReviewThreshold)));
                 Render(); Remember();
             };
             Controls.Add(mode);
@@ -115,8 +115,7 @@ namespace Milenex {
             Controls.Add(list);
             var menu = new ContextMenuStrip();
             foreach (var kind in new[]{"game", "program", "data"}) {
-                string value = kind;
-                menu.Items.Add("Sposta in " + GroupName(value), null, delegate { Reclassify(value); });
+                menu.Items.Add("Sposta in " + GroupName(kind), null, delegate { Reclassify(kind); });
             }
             menu.Opening += delegate(object s, System.ComponentModel.CancelEventArgs e) { var item = list.SelectedNode == null ? null : list.SelectedNode.Tag as BackupItem; e.Cancel = item == null || item.Required; };
             list.NodeMouseClick += delegate(object s, TreeNodeMouseClickEventArgs e) { if (e.Button == MouseButtons.Right) list.SelectedNode = e.Node; };

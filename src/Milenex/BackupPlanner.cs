@@ -102,9 +102,9 @@ internal static class BackupPlanner {
                 // A steamapps folder without "common" is not treated as a library.
                 var common=children.FirstOrDefault(p=>Path.GetFileName(p).Equals("common",StringComparison.OrdinalIgnoreCase));if(common==null)return false;
                 foreach(var game in Directory.GetDirectories(common))item.Entries.Add(NewItem(game,"game",false));var data=NewItem(directory,"program",false);data.Name="Steam · dati della libreria";data.Paths=files.Concat(Directory.GetFiles(common)).ToList();if(data.Paths.Count>0)item.Entries.Add(data);
-                foreach(var child in children.Where(p=>p!=common)){string child2=child;var temporary=new[]{"downloading","temp","shadercache"}.Contains(Path.GetFileName(child2),StringComparer.OrdinalIgnoreCase);var entry=NewItem(child2,temporary?"temporary":"program",false);entry.Name="Steam · "+entry.Name;item.Entries.Add(entry);}
+                foreach(var child in children.Where(p=>p!=common)){var temporary=new[]{"downloading","temp","shadercache"}.Contains(Path.GetFileName(child),StringComparer.OrdinalIgnoreCase);var entry=NewItem(child,temporary?"temporary":"program",false);entry.Name="Steam · "+entry.Name;item.Entries.Add(entry);}
             } else if(GameName(name)&&!name.Equals("ubisoft game launcher",StringComparison.OrdinalIgnoreCase)){
-                foreach(var child in children){string child2=child;if(!AddGameLibrary(item,child2))item.Entries.Add(NewItem(child2,Path.GetFileName(child2).Equals("Launcher",StringComparison.OrdinalIgnoreCase)?"program":"game",false));}
+                foreach(var child in children){if(!AddGameLibrary(item,child))item.Entries.Add(NewItem(child,Path.GetFileName(child).Equals("Launcher",StringComparison.OrdinalIgnoreCase)?"program":"game",false));}
                 if(files.Length>0){var data=NewItem(directory,"program",false);data.Name=name+" · dati libreria";data.Paths=files.ToList();item.Entries.Add(data);}
             } else if(name.Equals("ubisoft game launcher",StringComparison.OrdinalIgnoreCase)){
                 var games=children.FirstOrDefault(p=>Path.GetFileName(p).Equals("games",StringComparison.OrdinalIgnoreCase));
@@ -200,7 +200,7 @@ internal static class BackupPlanner {
             values.Add(@"\"+relative);
         }
         // Duplicates are removed ignoring case. Lines end in CRLF, including the last one.
-        string result=string.Join("\r\n",values.Distinct(StringComparer.OrdinalIgnoreCase))+"\r\n";return result;
+        return string.Join("\r\n",values.Distinct(StringComparer.OrdinalIgnoreCase))+"\r\n";
     }
 }
 }

@@ -103,10 +103,10 @@ namespace Milenex {
     using(WebResponse response=request.GetResponse())
     using(Stream stream=response.GetResponseStream())
     using(StreamReader reader=new StreamReader(stream)){
-     char[] buffer=new char[4096];StringBuilder text=new StringBuilder();int count2;
+     char[] buffer=new char[4096];StringBuilder text=new StringBuilder();int read;
      // The response text is limited to 4 MiB while it is being read, which matches the
      // deserializer limit.
-     while((count2=reader.Read(buffer,0,buffer.Length))!=0){text.Append(buffer,0,count2);if(text.Length>4194304)throw new InvalidDataException("Risposta backup troppo grande.");}
+     while((read=reader.Read(buffer,0,buffer.Length))!=0){text.Append(buffer,0,read);if(text.Length>4194304)throw new InvalidDataException("Risposta backup troppo grande.");}
      return new JavaScriptSerializer{MaxJsonLength=4194304}.Deserialize<Dictionary<string,object>>(text.ToString());
     }
    }catch(WebException e){ct.ThrowIfCancellationRequested();HttpWebResponse r=e.Response as HttpWebResponse;if(r!=null){int status=(int)r.StatusCode;r.Dispose();throw new SyncHttpError(status);}throw;}

@@ -54,8 +54,7 @@ namespace Milenex
             {
                 // Round-trips through the serializer to get a deep copy, so callers and a running
                 // Copy pass can read Roots without seeing later edits made by Save.
-                SyncConfig copy = new JavaScriptSerializer().Deserialize<SyncConfig>(new JavaScriptSerializer().Serialize(config));
-                return copy;
+                return new JavaScriptSerializer().Deserialize<SyncConfig>(new JavaScriptSerializer().Serialize(config));
             }
         }
         internal bool Busy { get { lock (gate) return busy; } }
@@ -229,8 +228,8 @@ namespace Milenex
             if (current.Blocked && !manual) throw new SyncHttpError(401);
             // A manual call always logs in again with the account password, even if a token is
             // stored.
-            string password = manual || current.Token.Length == 0 ? null : Program.Unprotect(current.Token);
-            if (password == null)
+            string token = manual || current.Token.Length == 0 ? null : Program.Unprotect(current.Token);
+            if (token == null)
             {
                 SetStatus("Associo questo PC a MilenexWeb…");
                 Dictionary<string, object> login = Retry(delegate()
@@ -238,12 +237,11 @@ namespace Milenex
                     return Request("api/device/login", "POST", new { username = user, password = secret, device_id = current.DeviceId,
                         device_name = "Windows " + Environment.MachineName }, null, 0, null, ct);
                 }, ct);
-                password = Convert.ToString(login["token"]);
+                token = Convert.ToString(login["token"]);
                 // The cancel check sits inside the lock, so a paused pairing never writes a
                 // half-finished token.
-                lock (gate) { ct.ThrowIfCancellationRequested(); config.Token = Program.Protect(password); config.RemoteName = Convert.ToString(login["device_name"]); config.Blocked = false; SyncStorage.Write(configPath, config); }
+                lock (gate) { ct.ThrowIfCancellationRequested(); config.Token = Program.Protect(token); config.RemoteName = Convert.ToString(login["device_name"]); config.Blocked = false; SyncStorage.Write(configPath, config); }
             }
-            string token = password;
             var result = Request("api/desktop/sync", "POST", new { roots = current.Roots.Select(r => new { id = r.Id, label = SyncStorage.RemoteLabel(r), enabled = r.Enabled }).ToArray(), status = current.Enabled ? "idle" : "paused" }, null, 0, token, ct);
             string drive = Convert.ToString(result["drive_path"]);
             // Accepts only a path of exactly three segments of the form ElbeMex/<name>/Drive PC,
@@ -295,8 +293,7 @@ namespace Milenex
             if (roots.Count == 0) { SetStatus("Scegli almeno una cartella nelle impostazioni"); return; }
             string token = EnsureDevice(ct, false);
             progress = new CopyProgress(); progressToken = token; lastReport = DateTime.MinValue; Report(ct, true);
-            string identity = token;
-            Request("api/desktop/sync", "POST", new { roots = current.Roots.Select(r => new { id = r.Id, label = SyncStorage.RemoteLabel(r), enabled = r.Enabled }).ToArray(), status = "copying" }, null, 0, identity, ct);
+            Request("api/desktop/sync", "POST", new { roots = current.Roots.Select(r => new { id = r.Id, label = SyncStorage.RemoteLabel(r), enabled = r.Enabled }).ToArray(), status = "copying" }, null, 0, token, ct);
 
             int copied = 0, skipped = 0, unavailable = 0;
             HashSet<string> confirmed = new HashSet<string>();
@@ -304,7 +301,7 @@ namespace Milenex
             Action flush = delegate
             {
                 if (checks.Count == 0) return;
-                Dictionary<string, object> result = Retry(delegate() { return Request("api/sync/check", "POST", new { checks = checks.ToArray() }, null, 0, identity, ct); }, ct);
+                Dictionary<string, object> result = Retry(delegate() { return Request("api/sync/check", "POST", new { checks = checks.ToArray() }, null, 0, token, ct); }, ct);
                 foreach (object key in (System.Collections.IEnumerable)result["unchanged"]) confirmed.Add(Convert.ToString(key));
                 checks.Clear();
             };
@@ -396,7 +393,7 @@ namespace Milenex
                         }
                         var body = new { key = key, value = known.Fingerprint, label = SyncStorage.RemoteLabel(root) + "/" + relative, type = "file", size = length,
                             modifiedTime = (info.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds };
-                        Dictionary<string, object> start = Retry(delegate() { return Request("api/sync/start", "POST", body, null, 0, identity, ct); }, ct);
+                        Dictionary<string, object> start = Retry(delegate() { return Request("api/sync/start", "POST", body, null, 0, token, ct); }, ct);
                         // The server already has this content, so only the stamp is recorded and
                         // no bytes are sent.
                         if (start.ContainsKey("skip") && Convert.ToBoolean(start["skip"])) { skipped++; stamps[key] = known; progress.Confirm(length); Report(ct); SaveStamps(); continue; }
@@ -417,7 +414,7 @@ namespace Milenex
                             // Copies the loop values into locals, so a retried request resends the
                             // same offset and size.
                             long position = offset; int size = read;
-                            Dictionary<string, object> part = Retry(delegate() { return Request("api/uploads/" + id + "?offset=" + position, "PUT", null, block, size, identity, ct); }, ct);
+                            Dictionary<string, object> part = Retry(delegate() { return Request("api/uploads/" + id + "?offset=" + position, "PUT", null, block, size, token, ct); }, ct);
                             long next = Convert.ToInt64(part["offset"]);
                             // The server must confirm exactly the bytes just sent. Any other
                             // offset aborts this file instead of leaving a gap.
@@ -425,13 +422,13 @@ namespace Milenex
                             offset = next; Report(ct, false, offset);
                             SetStatus("Copia " + Path.GetFileName(path) + " · " + (length == 0 ? 100 : (int)(offset * 100.0 / length)) + "%");
                         }
-                        try { Retry(delegate() { return Request("api/uploads/" + id + "/finish", "POST", new { }, null, 0, identity, ct); }, ct); }
+                        try { Retry(delegate() { return Request("api/uploads/" + id + "/finish", "POST", new { }, null, 0, token, ct); }, ct); }
                         catch (Exception ex)
                         {
                             // A lost or 404 finish may mean the upload already finished. Asking
                             // start again and getting skip confirms that the file is stored.
                             if (!(ex is WebException) && !(ex is SyncHttpError && ((SyncHttpError)ex).Status == 404)) throw;
-                            Dictionary<string, object> reconciled = Retry(delegate() { return Request("api/sync/start", "POST", body, null, 0, identity, ct); }, ct);
+                            Dictionary<string, object> reconciled = Retry(delegate() { return Request("api/sync/start", "POST", body, null, 0, token, ct); }, ct);
                             if (!reconciled.ContainsKey("skip") || !Convert.ToBoolean(reconciled["skip"])) throw;
                         }
                         // The stamp is recorded only after finish is confirmed, so an interrupted
@@ -444,7 +441,7 @@ namespace Milenex
             }
             SaveStamps(true);
             string summary = "Ultima copia " + DateTime.Now.ToString("HH:mm") + ": " + copied + " nuovi, " + skipped + " già presenti" + (unavailable > 0 ? ", " + unavailable + " non disponibili" : "");
-            Request("api/desktop/sync", "POST", new { roots = current.Roots.Select(r => new { id = r.Id, label = SyncStorage.RemoteLabel(r), enabled = r.Enabled }).ToArray(), status = "idle" }, null, 0, identity, ct);
+            Request("api/desktop/sync", "POST", new { roots = current.Roots.Select(r => new { id = r.Id, label = SyncStorage.RemoteLabel(r), enabled = r.Enabled }).ToArray(), status = "idle" }, null, 0, token, ct);
             progress.Phase = progress.Finish(); Report(ct, true);
             SetStatus(summary);
         }

@@ -84,16 +84,15 @@ namespace Milenex {
   // of acting on the previous account with its token.
   var transfer=new BackupTransfer(profile.Url,delegate{if(!ReferenceEquals(source,desktopSync))throw new InvalidOperationException("Account cambiato.");return Program.Unprotect(source.Snapshot().Token);},false,null);
   var key=SyncStorage.Key(profile.Url,profile.User);var plan=Path.Combine(Program.Home,"backup-plan-"+key+".json");
-  Func<Dictionary<string,object>,CancellationToken,Action<Dictionary<string,object>>,Dictionary<string,object>> report=null;Action<string> beforeRecover=null;
   string origin=profile.Url,username=profile.User;
   Func<string,object,Dictionary<string,object>> caller=delegate(string path,object body){return transfer.Call(path,body,lifetime.Token);};
   Func<CancellationToken,BackupInventory> scan=delegate(CancellationToken ct){return ScanBackupPlan(plan,ct);};
   Action<BackupInventory> saveInventory=delegate(BackupInventory inventory){if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();SyncStorage.Write(plan,inventory);};
-  report=delegate(Dictionary<string,object> request,CancellationToken ct,Action<Dictionary<string,object>> pushLocal){if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();return BackupController.Remote(origin,username,source.Snapshot().DeviceId,plan,Path.Combine(Program.Home,"backup-destination-"+key+".json"),request,ct,pushLocal);};
+  Func<Dictionary<string,object>,CancellationToken,Action<Dictionary<string,object>>,Dictionary<string,object>> runBackup=delegate(Dictionary<string,object> request,CancellationToken ct,Action<Dictionary<string,object>> pushLocal){if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();return BackupController.Remote(origin,username,source.Snapshot().DeviceId,plan,Path.Combine(Program.Home,"backup-destination-"+key+".json"),request,ct,pushLocal);};
   // Checked twice: once on the agent's thread and again on the UI thread. The account can change
   // while Invoke waits to run.
-  beforeRecover=delegate(string image){if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();Invoke((Action)delegate{if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();LocalRestoreForm.Launch(key,image);});};
-  backupAgent=new BackupAgent(caller,scan,Path.Combine(Program.Home,"backup-requests-"+key+".json"),saveInventory,report,beforeRecover) { Enabled=true };
+  Action<string> beforeRecover=delegate(string image){if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();Invoke((Action)delegate{if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();LocalRestoreForm.Launch(key,image);});};
+  backupAgent=new BackupAgent(caller,scan,Path.Combine(Program.Home,"backup-requests-"+key+".json"),saveInventory,runBackup,beforeRecover) { Enabled=true };
  }
  static BackupInventory SavedBackupPlan(string path){
   if(!File.Exists(path))return null;BackupInventory inventory=SyncStorage.Read<BackupInventory>(path);
@@ -190,7 +189,7 @@ namespace Milenex {
   } catch(Exception ex){status.Text=ex.Message;MessageBox.Show(this,ex.Message+"\n\nRegistro diagnostico: "+WindowsReadiness.LogPath,"Controllo Windows",MessageBoxButtons.OK,MessageBoxIcon.Warning);} finally { connect.Enabled=true;checkWindows.Enabled=true;RefreshCopyButton(); }
  }
  void OpenArchive() {
-  string path; using(var key=Registry.CurrentUser.OpenSubKey(@"Software\Classes\CLSID\{01DFA195-8892-4E3B-A6E6-670E633350D3}\Instance\InitPropertyBag")) path=key==null?"":Convert.ToString(key.GetValue("TargetFolderPath"));
+  string path; using(var key=Registry.CurrentUser.OpenSubKey(Program.ClassKey+@"\Instance\InitPropertyBag")) path=key==null?"":Convert.ToString(key.GetValue("TargetFolderPath"));
   string unc=Program.Unc(String.IsNullOrEmpty(profile.TransportOrigin)?profile.Url:profile.TransportOrigin);
   // Only a target inside this account's expected folder structure is opened. Anything else means
   // the PC space has not been mapped yet.
@@ -221,7 +220,7 @@ namespace Milenex {
     string unc=Program.Unc(address);
     // Checked inside the try so the message lands in the status line like any other failure.
     if(String.IsNullOrWhiteSpace(username)||secret.Length==0)throw new Exception("Inserisci email e password del tuo account web approvato.");
-    var auth=await Task.Run(function:delegate{
+    var auth=await Task.Run(delegate{
      var request=(HttpWebRequest)WebRequest.Create(address+"api/desktop/status");request.Timeout=20000;request.AllowAutoRedirect=false;request.Headers["Authorization"]="Basic "+Convert.ToBase64String(Encoding.UTF8.GetBytes(username+":"+secret));
      using(WebResponse r=request.GetResponse()) using(var read=new StreamReader(r.GetResponseStream())) return Program.Json.Deserialize<Dictionary<string,object>>(read.ReadToEnd());
     });
@@ -257,8 +256,8 @@ namespace Milenex {
      foreach(string item in legacy) { using(var di=Registry.CurrentUser.OpenSubKey(@"Network\"+item)){if(di!=null)cachedLocal.Add(item);} original[item]=Native.Mapped(item); int rc=Native.WNetCancelConnection2(item+':',1,false); if(rc!=0) throw new Exception("Chiudi le finestre e i file di "+item+": e riprova. Il vecchio collegamento non è stato forzato (errore "+rc+")."); migrated.Add(item);} 
       int rcOld=await Task.Run(delegate{return Native.WNetAddConnection2(Native.ResourceFor(unc),secret,username,4);});
       // A single retry after 750 ms, only for result codes RetryWindowsConnection accepts.
-      WindowsReadiness.Log("windows-connect","code="+rcOld);if(WindowsReadiness.RetryWindowsConnection(rcOld)){rcOld=await Task.Run(function:delegate{Thread.Sleep(750);return Native.WNetAddConnection2(Native.ResourceFor(unc),secret,username,4);});WindowsReadiness.Log("windows-connect-retry","code="+rcOld);}
-      if(rcOld!=0){int probe=await Task.Run(function:delegate{return WindowsReadiness.ProbeDav(address,username,secret);});WindowsReadiness.RecordState("windows-connect-failed",WindowsReadiness.Read());throw new Exception(WindowsReadiness.ConnectionFailure(rcOld,probe));}
+      WindowsReadiness.Log("windows-connect","code="+rcOld);if(WindowsReadiness.RetryWindowsConnection(rcOld)){rcOld=await Task.Run(delegate{Thread.Sleep(750);return Native.WNetAddConnection2(Native.ResourceFor(unc),secret,username,4);});WindowsReadiness.Log("windows-connect-retry","code="+rcOld);}
+      if(rcOld!=0){int probe=await Task.Run(delegate{return WindowsReadiness.ProbeDav(address,username,secret);});WindowsReadiness.RecordState("windows-connect-failed",WindowsReadiness.Read());throw new Exception(WindowsReadiness.ConnectionFailure(rcOld,probe));}
     } catch(Exception ex) {
      var failed=new List<string>();
      // Rollback: letters released above are re-added to the share each one held. Letters that were
@@ -290,7 +289,7 @@ namespace Milenex {
     string address=requestUrl,username=requestUser;
     Program.Unc(address);
     string secret=Program.Unprotect(requestSecret);
-    Dictionary<string,object> data=await Task.Run(function:delegate{
+    Dictionary<string,object> data=await Task.Run(delegate{
      var request=(HttpWebRequest)WebRequest.Create(address+"api/desktop/status");request.Timeout=15000;request.ReadWriteTimeout=15000;request.AllowAutoRedirect=false;request.Headers["Authorization"]="Basic "+Convert.ToBase64String(Encoding.UTF8.GetBytes(username+":"+secret));
      using(WebResponse r=request.GetResponse()) using(var read=new StreamReader(r.GetResponseStream())) return new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(read.ReadToEnd());
     });
@@ -391,7 +390,7 @@ namespace Milenex {
     await Task.Run(delegate{BackupEngineInstaller.Ensure();});
     if(!ReferenceEquals(source,desktopSync))throw new OperationCanceledException();
     BackupInventory inventory=SavedBackupPlan(plan);
-    if(inventory!=null){inventory.ApplyPublished(await Task.Run(function:delegate{return transfer.Call("inventory",inventory.Payload(),CancellationToken.None);}));saveInventory(inventory);}
+    if(inventory!=null){inventory.ApplyPublished(await Task.Run(delegate{return transfer.Call("inventory",inventory.Payload(),CancellationToken.None);}));saveInventory(inventory);}
    };
    Func<CancellationToken,BackupInventory> scan=delegate(CancellationToken ct){var inventory=ScanBackupPlan(plan,ct);saveInventory(inventory);
     // When publishing fails on the network, the plan that was already saved locally is kept.
@@ -407,9 +406,9 @@ namespace Milenex {
  void Disconnect() {
    string unc;
    try{unc=Program.Unc(String.IsNullOrEmpty(profile.TransportOrigin)?profile.Url:profile.TransportOrigin);}catch{status.Text="Collegamento non configurato.";return;}
-   const string clsid="Software\\Classes\\CLSID\\{01DFA195-8892-4E3B-A6E6-670E633350D3}\\Instance\\InitPropertyBag";
+   const string bag=Program.ClassKey+@"\Instance\InitPropertyBag";
    bool ownMirror=false;
-   using(var entry=Registry.CurrentUser.OpenSubKey(clsid)){
+   using(var entry=Registry.CurrentUser.OpenSubKey(bag)){
     if(entry!=null){string target=Convert.ToString(entry.GetValue("TargetFolderPath"));
      ownMirror=Native.SameResource(target,unc)||target.StartsWith(unc+"\\ElbeMex\\",StringComparison.OrdinalIgnoreCase);
     }

@@ -68,8 +68,7 @@ namespace Milenex {
         async Task Prepare() {
             busy=true; message.Text="Controllo del backup e dello spazio necessario…";
             try {
-                Func<RecoveryPlan> operation = Acquire;
-                plan = await Task.Run<RecoveryPlan>(operation);
+                plan = await Task.Run<RecoveryPlan>(Acquire);
                 message.Text="Backup verificato e ripristino pronto.\nChiudi i documenti aperti. Windows tornerà alla data della copia selezionata, poi si riavvierà automaticamente. La versione precedente viene conservata per il recupero."; restart.Enabled=true;
                 progress.Style=ProgressBarStyle.Continuous; progress.Value=100;
             } catch(OperationCanceledException) { message.Text="Preparazione annullata. Nessun riavvio effettuato."; } catch(Exception error) { message.Text="Ripristino non avviato: " + error.Message; }

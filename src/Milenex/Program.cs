@@ -15,7 +15,7 @@ namespace Milenex {
   internal static string Installed{get{return Path.Combine(Home,"MilenexDrive.exe");}}
   internal static readonly JavaScriptSerializer Json=new JavaScriptSerializer();
   internal static string InstanceName{get{return @"Local\MilenexDrive-"+WindowsIdentity.GetCurrent().User.Value;}}
-  const string RunKey=@"Software\Microsoft\Windows\CurrentVersion\Run",Clsid="{01DFA195-8892-4E3B-A6E6-670E633350D3}",ClassKey=@"Software\Classes\CLSID\"+Clsid,NameSpaceKey=@"Software\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\"+Clsid;
+  internal const string RunKey=@"Software\Microsoft\Windows\CurrentVersion\Run",Clsid="{01DFA195-8892-4E3B-A6E6-670E633350D3}",ClassKey=@"Software\Classes\CLSID\"+Clsid,NameSpaceKey=@"Software\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\"+Clsid;
   internal static string Protect(string value){return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value),null,DataProtectionScope.CurrentUser));}
   // Throws CryptographicException for data protected under another Windows account.
   internal static string Unprotect(string value){return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value),null,DataProtectionScope.CurrentUser));}

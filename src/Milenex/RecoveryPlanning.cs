@@ -33,7 +33,7 @@ namespace Milenex
         }
         internal static RecoveryVolume Volume(Dictionary<string, object> item)
         {
-            var volume = new RecoveryVolume{
+            return new RecoveryVolume{
                 Volume = Convert.ToString(item["volume"]).TrimEnd('\\') + "\\",
                 Partition = GuidValue(Convert.ToString(item["gpt_partition"])),
                 FileSystem = Convert.ToString(item["filesystem"]),
@@ -42,7 +42,6 @@ namespace Milenex
                 PartitionType = item.ContainsKey("gpt_type") ? Convert.ToString(item["gpt_type"]) : null,
                 DiskNumber = item.ContainsKey("disk_number") && item["disk_number"] != null ? new int?(Convert.ToInt32(item["disk_number"])) : null
             };
-            return volume;
         }
         internal static RecoveryPlan Create(string job, string image, string hash, long archive, long plain, long expanded, string machine, RecoveryVolume target, RecoveryVolume cache, RecoveryVolume efi, string cacheRoot = null)
         {

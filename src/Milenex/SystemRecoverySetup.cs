@@ -185,10 +185,10 @@ namespace Milenex
         }
         internal static void Disarm(RecoveryPlan plan)
         {
-            Guard();string tool=Path.Combine(Environment.SystemDirectory,"bcdedit.exe"),out0=Run(tool,"/enum {bootmgr} /v",300000);
+            Guard();string tool=Path.Combine(Environment.SystemDirectory,"bcdedit.exe"),bootManager=Run(tool,"/enum {bootmgr} /v",300000);
             // bootsequence is removed only when it still names this plan's entry, so a one-time
             // boot set by something else is left intact.
-            if(out0.IndexOf(plan.BootId,StringComparison.OrdinalIgnoreCase)>=0)Run(tool,"/deletevalue {bootmgr} bootsequence",300000);
+            if(bootManager.IndexOf(plan.BootId,StringComparison.OrdinalIgnoreCase)>=0)Run(tool,"/deletevalue {bootmgr} bootsequence",300000);
         }
     }
 }
